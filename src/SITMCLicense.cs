@@ -18,7 +18,7 @@ namespace VeldaFen
             SITSettings.MCSettings Settings = SITSettings.GetMCSettings(strProductName, mcAddress, mcUsername, mcPassword);
 
             // A settings error is returned as its enum value before any server call.
-            if (Settings.error != SITSettings.MCConnectionError.Nothing)
+            if (Settings.error != SITSettings.MCSettingsError.NONE)
             {
                 string strErrorCodeDescription = Settings.GetErrorDescription();
                 return (int)Settings.error;
@@ -50,7 +50,7 @@ namespace VeldaFen
 
             SITSettings.MCSettings Settings = SITSettings.GetMCSettings(strProductName, mcAddress, mcUsername, mcPassword);
 
-            if (Settings.error != SITSettings.MCConnectionError.Nothing)
+            if (Settings.error != SITSettings.MCSettingsError.NONE)
             {
                 string strErrorCodeDescription = Settings.GetErrorDescription();
                 return (int)Settings.error;
@@ -76,7 +76,7 @@ namespace VeldaFen
             strExpireDate = "";
             SITSettings.MCSettings Settings = SITSettings.GetMCSettings(strProductName, mcAddress, mcUsername, mcPassword);
 
-            if (Settings.error != SITSettings.MCConnectionError.Nothing)
+            if (Settings.error != SITSettings.MCSettingsError.NONE)
             {
                 string strErrorCodeDescription = Settings.GetErrorDescription();
                 return (int)Settings.error;
@@ -106,7 +106,7 @@ namespace VeldaFen
             strResponse = "";
             SITSettings.MCSettings Settings = SITSettings.GetMCSettings(strProductName, null, null, null);
 
-            if (Settings.error != SITSettings.MCConnectionError.Nothing)
+            if (Settings.error != SITSettings.MCSettingsError.NONE)
             {
                 string strErrorCodeDescription = Settings.GetErrorDescription();
                 return (int)Settings.error;
@@ -132,7 +132,7 @@ namespace VeldaFen
             string strErrorCodeDescription = "";
             SITSettings.MCSettings Settings = SITSettings.GetMCSettings(strProductName, null, null, null);
 
-            if (Settings.error != SITSettings.MCConnectionError.Nothing)
+            if (Settings.error != SITSettings.MCSettingsError.NONE)
             {
                 strErrorCodeDescription = Settings.GetErrorDescription();
             }
