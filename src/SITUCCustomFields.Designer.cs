@@ -51,6 +51,7 @@ namespace VeldaFen
             this.buttonSave.TabIndex = 2;
             this.buttonSave.Text = "Save to registry";
             this.buttonSave.UseVisualStyleBackColor = true;
+            this.buttonSave.Click += new System.EventHandler(this.buttonSave_Click);
             // 
             // btnAddField
             // 

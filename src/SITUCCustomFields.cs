@@ -72,6 +72,14 @@ namespace VeldaFen
             AddCustomFieldItem(newField);
         }
 
+        private void buttonSave_Click(object sender, EventArgs e)
+        {
+            if (product != null && !SITProductSettings.SaveCustomFields(product))
+            {
+                SITError.Instance.ReportError("Failed to save the custom fields of " + product.strProductName + " to the registry");
+            }
+        }
+
         private void MoveAddButton()
         {
             Point location = btnAddField.Location;
