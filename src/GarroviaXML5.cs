@@ -499,8 +499,13 @@ namespace VeldaFen
         public int SendReportToMC(string strProductName, string strXMLFilePath)
         {
             SITSentReportList sentReportList = SITSentReportList.Instance();
+            string strFullPath = Path.GetFullPath(strXMLFilePath);
             foreach (SITSentReportListElement element in sentReportList.GetReportList().ToArray())
             {
+                if (element.strFilePath == strFullPath)
+                {
+                    continue;
+                }
                 if (!File.Exists(element.strFilePath))
                 {
                     sentReportList.RemoveReportFromList(element);
@@ -520,6 +525,10 @@ namespace VeldaFen
             int nRet = new SITSendReport().SendFile(strProductName, strXMLFilePath);
             if (nRet == 200)
             {
+                foreach (SITSentReportListElement element in sentReportList.GetReportList().Where(e => e.strFilePath == strFullPath).ToArray())
+                {
+                    sentReportList.RemoveReportFromList(element);
+                }
                 if (SITSettings.DeleteReportAfterUpload(strProductName))
                 {
                     File.Delete(strXMLFilePath);
