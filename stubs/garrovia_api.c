@@ -9,7 +9,9 @@
  *   refuse (negative result, the reason in the error buffer), and getLDK finds no key.
  * Wide strings arrive as UTF-16; the error buffers (StringBuilder) are UTF-8.
  */
+#include <errno.h>
 #include <netdb.h>
+#include <poll.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -82,6 +84,19 @@ static char *base64(const char *in)
     return out;
 }
 
+/* A connect that a signal (Mono's garbage collector sends some) interrupted goes on; wait for it. */
+static int connect_interrupted(int fd)
+{
+    struct pollfd p = { fd, POLLOUT, 0 };
+    int error = 0;
+    socklen_t len = sizeof error;
+    if (errno != EINTR)
+        return 0;
+    while (poll(&p, 1, 60000) < 0 && errno == EINTR)
+        ;
+    return getsockopt(fd, SOL_SOCKET, SO_ERROR, &error, &len) == 0 && error == 0 && (p.revents & POLLOUT);
+}
+
 /*
  * One HTTP/1.0 request to <url><path>. Returns the status code, or a negative result with the
  * reason in err; *body gets the answer's body.
@@ -114,7 +129,7 @@ static int http_request(const char *url, const char *method, const char *path, c
     if (getaddrinfo(host, port, &hints, &res) == 0) {
         for (struct addrinfo *a = res; a && fd < 0; a = a->ai_next) {
             fd = socket(a->ai_family, a->ai_socktype, a->ai_protocol);
-            if (fd >= 0 && connect(fd, a->ai_addr, a->ai_addrlen) != 0) {
+            if (fd >= 0 && connect(fd, a->ai_addr, a->ai_addrlen) != 0 && !connect_interrupted(fd)) {
                 close(fd);
                 fd = -1;
             }
@@ -136,7 +151,9 @@ static int http_request(const char *url, const char *method, const char *path, c
     memcpy(request + n, body, body_len);
     size_t total = n + body_len, sent = 0;
     while (sent < total) {
-        ssize_t w = send(fd, request + sent, total - sent, 0);
+        ssize_t w = send(fd, request + sent, total - sent, MSG_NOSIGNAL);
+        if (w < 0 && errno == EINTR)
+            continue;
         if (w <= 0)
             break;
         sent += w;
@@ -146,7 +163,9 @@ static int http_request(const char *url, const char *method, const char *path, c
     size_t cap = 4096, len = 0;
     char *in = malloc(cap);
     ssize_t r;
-    while ((r = recv(fd, in + len, cap - len - 1, 0)) > 0) {
+    while ((r = recv(fd, in + len, cap - len - 1, 0)) > 0 || (r < 0 && errno == EINTR)) {
+        if (r < 0)
+            continue;
         len += r;
         if (cap - len < 2)
             in = realloc(in, cap *= 2);

@@ -118,7 +118,9 @@ public class ManagementConsoleTests
     public void TimeAndSettingsOfTheMC()
     {
         TestEnvironment.SetMC(product, TestEnvironment.McUrl);
-        long seconds = long.Parse(reporter.GetMCTime(product));
+        string time = reporter.GetMCTime(product);
+        long seconds;
+        Assert.True(long.TryParse(time, out seconds), time);
         Assert.InRange(seconds, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60);
         Assert.Equal("No server address in registry", reporter.GetMCTime(TestEnvironment.NewProduct()));
 
