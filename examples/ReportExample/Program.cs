@@ -16,7 +16,7 @@ class Program
         reporter.AddErasureEntry();
         foreach (string name in new[] { "secret.docx", "budget.xlsx" })
         {
-            reporter.AddFileErasureEntry("Erasure File", Path.Combine("C:\\Users\\demo", name), "Wipe", "C:", 2, "Successful",
+            reporter.AddFileErasureEntry("Erasure File", "C:\\Users\\demo\\" + name, "Wipe", "C:", 2, "Successful",
                 512, 2048, 2048, "00:00:03", "2026-12-14 10:00:00", "2026-12-14 10:00:03", "");
         }
         reporter.AddCustomFieldToLatestErasureEntry("Ticket", "HD-4711");
