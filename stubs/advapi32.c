@@ -20,6 +20,8 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
+#include "utf16.h"
+
 #define ERROR_SUCCESS 0
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
@@ -32,37 +34,8 @@
 #define MAX_HANDLES 1024
 #define HANDLE_BASE 0x1000
 
-typedef uint16_t wchar16;
-
 static char *handles[MAX_HANDLES];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-
-/* UTF-16 (n units, or up to a 0 when n < 0) to a new UTF-8 string. */
-static char *utf16_to_utf8(const wchar16 *s, long n)
-{
-    long len = 0, i, o = 0;
-    if (!s)
-        return strdup("");
-    if (n < 0)
-        while (s[len]) len++;
-    else
-        len = n;
-    char *out = malloc(len * 3 + 1);
-    for (i = 0; i < len && s[i]; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < len) {
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[i + 1] - 0xDC00);
-            i++;
-            out = realloc(out, len * 3 + 4);
-        }
-        if (c < 0x80) out[o++] = c;
-        else if (c < 0x800) { out[o++] = 0xC0 | (c >> 6); out[o++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[o++] = 0xE0 | (c >> 12); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-        else { out[o++] = 0xF0 | (c >> 18); out[o++] = 0x80 | ((c >> 12) & 0x3F); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-    }
-    out[o] = 0;
-    return out;
-}
 
 /* UTF-8 (len bytes) to UTF-16 code units in out (room for at least len units); returns the count. */
 static long utf8_to_utf16(const char *s, long len, wchar16 *out)

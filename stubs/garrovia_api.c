@@ -20,11 +20,11 @@
 #include <sys/time.h>
 #include <unistd.h>
 
+#include "utf16.h"
+
 #define RESULT_REFUSED -2
 #define RESULT_NO_CONNECTION -10
 #define RESULT_BAD_ANSWER -11
-
-typedef uint16_t wchar16;
 
 static int logging = 1;
 
@@ -49,23 +49,7 @@ static void set_error(char *err, uint32_t *size, const char *text)
 
 static char *to_utf8(const wchar16 *s)
 {
-    size_t len = 0, o = 0;
-    if (!s)
-        return strdup("");
-    while (s[len]) len++;
-    char *out = malloc(len * 3 + 1);
-    for (size_t i = 0; i < len; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < len) {
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        }
-        if (c < 0x80) out[o++] = c;
-        else if (c < 0x800) { out[o++] = 0xC0 | (c >> 6); out[o++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[o++] = 0xE0 | (c >> 12); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-        else { out[o++] = 0xF0 | (c >> 18); out[o++] = 0x80 | ((c >> 12) & 0x3F); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-    }
-    out[o] = 0;
-    return out;
+    return utf16_to_utf8(s, -1);
 }
 
 static char *base64(const char *in)
