@@ -273,11 +273,8 @@ namespace VeldaFen
             {
                 return Fail(ErrorCodes.GARROVIA_SIGNATURE_CREATION_FAILED, "The signature of the report does not match its content");
             }
-            string strPath = strXMLFileName;
-            if ((overwriteLastReport && strFileName.Length > 0) || String.IsNullOrEmpty(strPath))
-            {
-                strPath = overwriteLastReport && strFileName.Length > 0 ? strFileName : strPreparedFilePath;
-            }
+            string strPath = (overwriteLastReport && strFileName.Length > 0) ? strFileName
+                : String.IsNullOrEmpty(strXMLFileName) ? strPreparedFilePath : strXMLFileName;
             return SaveReport(strPath, xmlOriginalReport, "");
         }
 

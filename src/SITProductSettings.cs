@@ -84,7 +84,6 @@ namespace VeldaFen
             {
                 return false;
             }
-            SITRegistryFunctions.SITCreateRegistry64Key(SITRegistryFunctions.HKEY_LOCAL_MACHINE, strKeyPath);
             List<string> fieldKeys = GetFieldKeyNames(product);
             for (int i = 0; i < fieldKeys.Count; ++i)
             {

@@ -136,7 +136,7 @@ static uintptr_t new_handle(char *path)
     return 0;
 }
 
-static int open_key(uintptr_t hKey, char *path, uintptr_t *phkResult)
+static int open_key(char *path, uintptr_t *phkResult)
 {
     if (!path)
         return ERROR_INVALID_HANDLE;
@@ -153,7 +153,7 @@ int RegOpenKeyEx(uintptr_t hKey, const wchar16 *subKey, uint32_t options, int sa
     char *sub = utf16_to_utf8(subKey, -1);
     char *path = key_path(hKey, sub);
     free(sub);
-    return open_key(hKey, path, phkResult);
+    return open_key(path, phkResult);
 }
 
 int RegCreateKeyEx(uintptr_t hKey, const char *lpSubKey, int reserved, const char *lpClass, int options,
@@ -167,7 +167,7 @@ int RegCreateKeyEx(uintptr_t hKey, const char *lpSubKey, int reserved, const cha
         free(path);
         return r;
     }
-    return open_key(hKey, path, phkResult);
+    return open_key(path, phkResult);
 }
 
 int RegCloseKey(uintptr_t hKey)

@@ -115,8 +115,7 @@ class Handler(BaseHTTPRequestHandler):
         for name in sorted(os.listdir(folder)) if os.path.isdir(folder) else []:
             with open(os.path.join(folder, name), "rb") as f:
                 report = ET.fromstring(f.read())
-            texts = {e.text.strip() for e in report.iter() if e.text and e.text.strip()}
-            if wanted <= texts:
+            if wanted <= values(report):
                 found.append(ET.tostring(report, encoding="unicode"))
         self.answer(200, "<reports>" + "".join(found) + "</reports>")
 
