@@ -21,6 +21,7 @@ namespace IxleTro
         public static int KEY_WOW64_32KEY = 0x200;
         public const int ERROR_SUCCESS = 0;
         public const int ERROR_FILE_NOT_FOUND = 2;
+        public const int ERROR_MORE_DATA = 234;
         public const int MAX_PATH = 260;
 
         private const int Keysize = 256;
@@ -152,8 +153,13 @@ namespace IxleTro
                     uint type;
                     string dwStr = "";
                     StringBuilder sb = new StringBuilder((int)dwStrSize);
-                    if (RegQueryValueEx(hKey, valueName, 0,
-                        out type, sb, ref dwStrSize) == ERROR_SUCCESS)
+                    int nResult = RegQueryValueEx(hKey, valueName, 0, out type, sb, ref dwStrSize);
+                    if (nResult == ERROR_MORE_DATA)
+                    {
+                        sb = new StringBuilder((int)dwStrSize / 2);
+                        nResult = RegQueryValueEx(hKey, valueName, 0, out type, sb, ref dwStrSize);
+                    }
+                    if (nResult == ERROR_SUCCESS)
                     {
                         dwStr = sb.ToString();
                     }
@@ -189,8 +195,13 @@ namespace IxleTro
                     uint type;
                     string[] dwMultiStr = null;
                     byte[] returnValue = new byte[1024];
-                    if (RegQueryValueEx(hKey, valueName, 0,
-                        out type, returnValue, ref dwStrSize) == ERROR_SUCCESS)
+                    int nResult = RegQueryValueEx(hKey, valueName, 0, out type, returnValue, ref dwStrSize);
+                    if (nResult == ERROR_MORE_DATA)
+                    {
+                        returnValue = new byte[dwStrSize];
+                        nResult = RegQueryValueEx(hKey, valueName, 0, out type, returnValue, ref dwStrSize);
+                    }
+                    if (nResult == ERROR_SUCCESS)
                     {
                         dwMultiStr = Encoding.Unicode.GetString(returnValue, 0, (Int32)dwStrSize).Trim().Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                     }
@@ -366,8 +377,8 @@ namespace IxleTro
                     uint dwStrSize = 1024;
                     uint type;
                     StringBuilder sb = new StringBuilder((int)dwStrSize);
-                    if (RegQueryValueEx(hKey, valueName, 0,
-                        out type, sb, ref dwStrSize) == ERROR_SUCCESS)
+                    int nResult = RegQueryValueEx(hKey, valueName, 0, out type, sb, ref dwStrSize);
+                    if (nResult == ERROR_SUCCESS || nResult == ERROR_MORE_DATA)
                     {
                         retVal = true;
                     }

@@ -42,6 +42,10 @@ public class SettingsTests
         Assert.Equal("pa55 wörd", read.strPassword);
         Assert.Equal("operator", read.strUsername);
         Assert.Equal("https://mc.example:8443", read.GetServerAddress());
+
+        string longPassword = new string('p', 150) + " wörd";
+        Assert.Equal(0, SITProductSettings.SaveMCSettingsToRegistry(new SITSettings.MCSettings("https://mc.example", "operator", longPassword), product));
+        Assert.Equal(longPassword, SITSettings.GetMCSettings(product).strPassword);
     }
 
     [Theory]
