@@ -38,13 +38,19 @@ namespace VeldaFen
         /// The static constructor runs once, before the first use of any member of this class, so
         /// the native logging switch is set before any wrapper call reaches the library. Native
         /// logging stays on only when the configured log level is exactly 2; every other level
-        /// turns it off.
+        /// turns it off. A missing library is left to the wrappers, which report it.
         /// </summary>
         static GarroviaApiLibrary()
         {
             if (SITSettings.GetLogLevel() != 2)
             {
-                disableLogging();
+                try
+                {
+                    disableLogging();
+                }
+                catch (DllNotFoundException)
+                {
+                }
             }
         }
         #endregion

@@ -74,7 +74,7 @@ namespace VeldaFen
             strProductName = (string)info.GetValue("ProductName", typeof(string));
             strServerAddress = (string)info.GetValue("ServerAddress", typeof(string));
             strUser = (string)info.GetValue("User", typeof(string));
-            strPassword = (string)info.GetValue("Password", typeof(string));
+            strPassword = IxleTro.SITRegistryFunctions.DecryptString((string)info.GetValue("Password", typeof(string)));
             bDeleteFileAfterUpload = (bool)info.GetValue("DeleteFileAfterUpload", typeof(bool));
         }
 
@@ -85,7 +85,7 @@ namespace VeldaFen
             info.AddValue("ProductName", strProductName);
             info.AddValue("ServerAddress", strServerAddress);
             info.AddValue("User", strUser);
-            info.AddValue("Password", strPassword);
+            info.AddValue("Password", IxleTro.SITRegistryFunctions.EncryptString(strPassword));
             info.AddValue("DeleteFileAfterUpload", bDeleteFileAfterUpload);
         }
 

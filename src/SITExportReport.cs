@@ -96,8 +96,8 @@ namespace VeldaFen
                     return -5;
                 }
 
-                // use TLS
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                // use the TLS versions the system allows
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
                 webRequest.Timeout = (int)SITSettings.GetMCTimeout(strProductName) * 1000;
 

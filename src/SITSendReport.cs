@@ -116,7 +116,7 @@ namespace VeldaFen
                 }
 
                 ServicePointManager.ServerCertificateValidationCallback = new CertificateOverride().RemoteCertificateValidationCallback;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
                 request.Timeout = (int)SITSettings.GetMCTimeout(strProductName) * 1000;
                 request.Method = "POST";

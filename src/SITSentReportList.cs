@@ -124,6 +124,10 @@ namespace VeldaFen
                     stream.Close();
                 }
             }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
+            }
             return null;
         }
 

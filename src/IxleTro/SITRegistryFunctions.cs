@@ -285,6 +285,18 @@ namespace IxleTro
 
         private const string encDetectGuid = "4ZBEUbnE8UCuB55ZmqWpUg==";
 
+        /// <summary>The value encrypted and marked as Write64BitRegKeyString stores it with encrypt set.</summary>
+        internal static string EncryptString(string value)
+        {
+            return encDetectGuid + Encrypt(value, GetPassword());
+        }
+
+        /// <summary>A value marked by EncryptString in clear; any other value as it stands.</summary>
+        internal static string DecryptString(string value)
+        {
+            return value.StartsWith(encDetectGuid) ? Decrypt(value.Substring(encDetectGuid.Length), GetPassword()) : value;
+        }
+
         public static int Write64BitRegKeyString(UIntPtr rootKey, string keyPath, string valueName, string value, bool encrypt = false)
         {
             int Result = -1;

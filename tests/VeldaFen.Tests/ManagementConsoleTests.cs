@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using VeldaFen;
 using Xunit;
 
@@ -39,6 +41,7 @@ public class ManagementConsoleTests
         Assert.Equal(200, reporter.ExportReportByXMLFile(product, request, ref exported));
         Assert.DoesNotContain(uuid, exported);
         Assert.Equal(-4, reporter.ExportReportByXMLFile(product, request + ".missing", ref exported));
+        Assert.NotEqual(System.Net.SecurityProtocolType.Tls, System.Net.ServicePointManager.SecurityProtocol);
     }
 
     [Fact]
@@ -106,12 +109,65 @@ public class ManagementConsoleTests
         string laterUuid = reporter.GetReportUUID();
         Assert.Equal(0, StoredWith(TestEnvironment.McStore, laterUuid));
         Assert.True(Listed(later));
+        Assert.DoesNotContain(TestEnvironment.McPassword, File.ReadAllText(Path.Combine(TestEnvironment.Folder, "reportindex.dat")));
         Assert.Contains(Path.GetFullPath(later), SITSentReportList.Instance().LoadList().ReportList.Select(e => e.strFilePath));
 
         string now = TestEnvironment.CloseSmallReport(reporter, product);
         Assert.Equal(200, reporter.SendReportToMC(product, now));
         Assert.Equal(1, StoredWith(TestEnvironment.McStore, laterUuid));
         Assert.False(Listed(later));
+    }
+
+    [Serializable]
+    private class Probe : ISerializable
+    {
+        public static bool Made;
+        public Probe() { }
+        private Probe(SerializationInfo info, StreamingContext context) { Made = true; }
+        public void GetObjectData(SerializationInfo info, StreamingContext context) { }
+    }
+
+    [Fact]
+    public void SentReportListReadsNoOtherTypes()
+    {
+        using (FileStream stream = File.Create(Path.Combine(TestEnvironment.Folder, "reportindex.dat")))
+        {
+            new BinaryFormatter().Serialize(stream, new Probe());
+        }
+        Assert.Null(SITSentReportList.Instance().LoadList());
+        Assert.False(Probe.Made);
+        Assert.Equal(1, SITSentReportList.Instance().SaveList());
+    }
+
+    [Fact]
+    public void MissingVendorLibraryIsReportedNotThrown()
+    {
+        TestEnvironment.SetMC(product, TestEnvironment.McUrl);
+        string folder = Path.Combine(TestEnvironment.Folder, "no-vendor-library");
+        Directory.CreateDirectory(folder);
+        foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !f.EndsWith("libGarroviaApiLibrary.so")))
+        {
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+        }
+        AppDomain domain = AppDomain.CreateDomain("no vendor library", null, new AppDomainSetup { ApplicationBase = folder });
+        try
+        {
+            domain.SetData("product", product);
+            domain.DoCallBack(GetMCTimeInThisDomain);
+            Assert.Equal("", domain.GetData("time"));
+            Assert.Contains("GarroviaApiLibrary.dll could not be found", File.ReadAllText(TestEnvironment.LogFile));
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+        }
+    }
+
+    private static void GetMCTimeInThisDomain()
+    {
+        GarroviaXML5 inDomain = new GarroviaXML5();
+        inDomain.SetCommandLineMode();
+        AppDomain.CurrentDomain.SetData("time", inDomain.GetMCTime((string)AppDomain.CurrentDomain.GetData("product")));
     }
 
     [Fact]
