@@ -77,7 +77,7 @@ namespace VeldaFen
                 {
                     return false;
                 }
-                nBegin += 11;
+                nBegin = strReport.IndexOf('>', nBegin) + 1;
 
                 int nEnd = strReport.IndexOf("</integrity>", nBegin);
                 if (nEnd == -1)

@@ -29,12 +29,9 @@ namespace VeldaFen
 
         private static String GetTimeZone(DateTime dt)
         {
-            DateTimeOffset dtLocalOffset = DateTimeOffset.Now;
+            // The offset of dt's own day, daylight saving time included.
+            DateTimeOffset dtLocalOffset = new DateTimeOffset(dt);
             int offset = (int)dtLocalOffset.Offset.TotalMinutes;
-            if (dt.IsDaylightSavingTime())
-            {
-                offset = offset - 60;
-            }
 
             String strSign = "";
             if (offset >= 0)

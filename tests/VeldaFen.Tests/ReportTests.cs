@@ -157,6 +157,7 @@ public class ReportTests
 
         Assert.NotEqual(0, reporter.FinalizeReporting(first, xml.Replace("Example Ltd", "Forged Ltd")));
         Assert.False(File.Exists(first));
+        Assert.Equal(0, reporter.FinalizeReporting(NewPath(), xml.Replace("<integrity>", "<integrity format=\"hex\">")));
         Assert.Equal(0, reporter.FinalizeReporting(first, xml));
         Assert.Equal(xml, File.ReadAllText(first));
 
@@ -166,6 +167,31 @@ public class ReportTests
         Assert.Equal(0, reporter.FinalizeReporting(true, NewPath(), xml));
         Assert.Equal(first, reporter.GetFileName());
         Assert.Equal("Second Ltd", Value(Load(first), "//entry[@name='company']"));
+    }
+
+    [Fact]
+    public void DatesCarryTheUtcOffsetOfTheirOwnDay()
+    {
+        string file = Path.Combine(TestEnvironment.Folder, "summer.txt");
+        File.WriteAllText(file, "x");
+        string zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Helsinki");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            File.SetLastWriteTime(file, new DateTime(2026, 7, 1, 12, 0, 0));
+            reporter.CreateNewReport(product, "1", "", "");
+            reporter.AddErasureEntry();
+            reporter.AddFileErasureEntry("Erasure File", file, "Wipe", "C:", 2, "Successful", 512, 1, 1, "1", "", "", "");
+            string path = NewPath();
+            Assert.Equal(0, reporter.Close(path, ""));
+            Assert.Equal("2026-07-01T12:00:00+0300", Value(Load(path), Erasure + "//entry[@name='last_write_time']"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
