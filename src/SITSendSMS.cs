@@ -135,21 +135,20 @@ namespace VeldaFen
         }
 
         /// <summary>
-        /// Everything except ASCII letters and digits is percent-encoded as the UTF-16 code unit in
-        /// hex, e.g. ' ' becomes "%20" and 'é' becomes "%E9". Characters above 255 give more than
-        /// two hex digits, which is not a valid escape. A null input throws.
+        /// Everything except ASCII letters and digits is percent-encoded byte by byte in UTF-8,
+        /// e.g. ' ' becomes "%20" and 'é' becomes "%C3%A9". A null input throws.
         /// </summary>
         private static string EncodeURL(string strString)
         {
             string strEncode = "";
 
-            foreach (char c in strString)
+            foreach (byte c in Encoding.UTF8.GetBytes(strString))
             {
                 if (c >= '0' && c <= '9' ||
                     c >= 'A' && c <= 'Z' ||
                     c >= 'a' && c <= 'z')
                 {
-                    strEncode += c;
+                    strEncode += (char)c;
                     continue;
                 }
 

@@ -123,7 +123,7 @@ class Handler(BaseHTTPRequestHandler):
         fields = {}
         for pair in query.split("&"):
             key, _, value = pair.partition("=")
-            fields[key] = unquote(value, encoding="latin-1")
+            fields[key] = unquote(value)
         if not fields.get("to") or not fields.get("message"):
             missing = "recipient" if not fields.get("to") else "message"
             return self.answer(400, "Error", reason="Error: the %s is empty" % missing)

@@ -51,13 +51,13 @@ public class MailAndSmsTests
     [Fact]
     public void SmsReachesTheGatewayAndEmptyRecipientIsAnError()
     {
-        string answer = reporter.SendSMS("C-77", "28", "5.2", "+358401234567", "Löschung fertig, 100%");
+        string answer = reporter.SendSMS("C-77", "28", "5.2", "+358401234567", "Löschung fertig, 100% ✓");
         Assert.StartsWith("OK: message", answer);
-        Assert.Contains("Löschung fertig, 100%", answer);
+        Assert.Contains("Löschung fertig, 100% ✓", answer);
         string record = File.ReadAllLines(Path.Combine(TestEnvironment.McStore, "sms.jsonl"), System.Text.Encoding.UTF8).Last();
         Assert.Contains("\"cid\": \"C-77\"", record);
         Assert.Contains("\"to\": \"+358401234567\"", record);
-        Assert.Contains("\"message\": \"Löschung fertig, 100%\"", record);
+        Assert.Contains("\"message\": \"Löschung fertig, 100% ✓\"", record);
         Assert.Contains("\"ver\": \"5.2\"", record);
         Assert.Contains("\"prodid\": \"28\"", record);
 
