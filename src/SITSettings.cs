@@ -227,7 +227,7 @@ namespace VeldaFen
                             strPort = strPort.Remove(strPort.Length - 1);
                         }
                         int nPortTemp = 0;
-                        if (int.TryParse(strPort, out nPortTemp))
+                        if (int.TryParse(strPort, out nPortTemp) && nPortTemp >= 0 && nPortTemp <= ushort.MaxValue)
                         {
                             nPortParsed = (ushort)nPortTemp;
                         }

@@ -19,6 +19,10 @@ namespace VeldaFen
         public void ChangeSelectedProduct(SITProduct product)
         {
             this.product = product;
+            for (int i = panel1.Controls.Count - 1; i >= 0; i--)
+            {
+                panel1.Controls[i].Dispose();
+            }
             panel1.Controls.Clear();
             // Shown first and hidden by the first added field, so it stays visible only for an
             // empty list.
@@ -50,6 +54,7 @@ namespace VeldaFen
         private void UCCustomFieldItem_RemoveItem(SITUCCustomFieldItem UCCustomFieldItem)
         {
             panel1.Controls.Remove(UCCustomFieldItem);
+            UCCustomFieldItem.Dispose();
             // Removes the field from the product too, not just from the panel.
             product.SITCustomFields.Remove(UCCustomFieldItem.sitCustomField);
             if (panel1.Controls.Count == 0)

@@ -95,6 +95,7 @@ namespace VeldaFen
             catch (Exception e)
             {
                 SITError.Instance.ReportError("Failed to load XSL template:\n" + e.Message);
+                xslTransform = null;
             }
 
             return xslTransform;
