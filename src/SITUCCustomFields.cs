@@ -19,11 +19,11 @@ namespace VeldaFen
         public void ChangeSelectedProduct(SITProduct product)
         {
             this.product = product;
+            // Disposing a field control also takes it off the panel.
             for (int i = panel1.Controls.Count - 1; i >= 0; i--)
             {
                 panel1.Controls[i].Dispose();
             }
-            panel1.Controls.Clear();
             // Shown first and hidden by the first added field, so it stays visible only for an
             // empty list.
             lblNoFields.Visible = true;

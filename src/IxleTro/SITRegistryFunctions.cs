@@ -166,12 +166,7 @@ namespace IxleTro
 
                     RegCloseKey(hKey);
 
-                    if (dwStr.StartsWith(encDetectGuid))
-                    {
-                        dwStr = Decrypt(dwStr.Substring(encDetectGuid.Length), GetPassword());
-                    }
-
-                    return dwStr;
+                    return DecryptString(dwStr);
                 }
 
             }
@@ -308,9 +303,8 @@ namespace IxleTro
                     KEY_WOW64_64KEY | KEY_SET_VALUE, 0, out hKey, 0) == 0)
                 {
                     if (encrypt)
-                    { 
-                        value = Encrypt(value, GetPassword());
-                        value = encDetectGuid + value;
+                    {
+                        value = EncryptString(value);
                     }
 
                     Byte[] byteArr = Encoding.Unicode.GetBytes(value + '\0');
