@@ -412,7 +412,7 @@ namespace VeldaFen
                 return;
             }
             SITStandaloneReport standaloneReport = new SITStandaloneReport(xmlRootReport, strProductName);
-            if (SITSettings.ShouldMakeLogIntoPdf(strProductName))
+            if (SITSettings.ShouldMakeReportIntoPdf(strProductName))
             {
                 standaloneReport.CreatePdfReport(xmlFilePath, strLanguageFileName, htmlFilePath);
             }

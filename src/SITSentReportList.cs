@@ -142,17 +142,17 @@ namespace VeldaFen
 
         private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            Assembly executingAssemblies = null;
+            Assembly matchingAssembly = null;
             String name = args.Name.Split(',')[0];
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 if(name == assembly.FullName.Split(',')[0])
                 {
-                    executingAssemblies = assembly;
+                    matchingAssembly = assembly;
                     break;
                 }
             }
-            return executingAssemblies;
+            return matchingAssembly;
         }
     }
 }

@@ -469,7 +469,7 @@ namespace VeldaFen
             return Path.Combine(AssemblyDirectory, "report_xsl", "report.xsl");
         }
 
-        public static bool ShouldMakeLogIntoPdf(string strProductName)
+        public static bool ShouldMakeReportIntoPdf(string strProductName)
         {
             return GetBooleanSetting("MakeReportIntoPdf", strProductName);
         }

@@ -44,7 +44,7 @@ namespace VeldaFen
                 return;
             }
             SITUCCustomFieldItem item = new SITUCCustomFieldItem(sitCustomField);
-            item.ScrollToItem += new ScrollToItemDelegate(UCOutlookFileItem_ScrollToItem);
+            item.ScrollToItem += new ScrollToItemDelegate(UCCustomFieldItem_ScrollToItem);
             item.RemoveItem += new RemoveItemDelegate(UCCustomFieldItem_RemoveItem);
             panel1.Controls.Add(item);
             lblNoFields.Visible = false;
@@ -64,7 +64,7 @@ namespace VeldaFen
             MoveAddButton();
         }
 
-        private void UCOutlookFileItem_ScrollToItem(Control control)
+        private void UCCustomFieldItem_ScrollToItem(Control control)
         {
             panel1.ScrollControlIntoView(control);
         }
