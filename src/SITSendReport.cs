@@ -48,7 +48,7 @@ namespace VeldaFen
                 return (int)settings.error;
             }
 
-            int nRet = GarroviaApiLibrary.uploadReport(2, settings.GetServerAddress(), settings.strUsername, settings.strPassword, strReport);
+            int nRet = GarroviaApiLibrary.uploadReport((uint)MCAPI_ProductType.GarroviaOptical, settings.GetServerAddress(), settings.strUsername, settings.strPassword, strReport);
             sitLog.AddLogRow(2, "uploadReport result = " + nRet);
 
             if (nRet == 0)

@@ -125,7 +125,7 @@ namespace IxleTro
                 Result = RegCreateKeyEx(rootKey, keyPath, 0, "", 0,
                     KEY_WOW64_64KEY | KEY_CREATE_SUB_KEY, 0, out hKey, 0);
 
-                if (Result != 0)
+                if (Result != ERROR_SUCCESS)
                 {
                     return Result;
                 }
@@ -147,7 +147,7 @@ namespace IxleTro
             try
             {
                 UIntPtr hKey;
-                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == 0)
+                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == ERROR_SUCCESS)
                 {
                     uint dwStrSize = 1024;
                     uint type;
@@ -184,7 +184,7 @@ namespace IxleTro
             try
             {
                 UIntPtr hKey;
-                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == 0)
+                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == ERROR_SUCCESS)
                 {
                     uint dwStrSize = 1024;
                     uint type;
@@ -218,7 +218,7 @@ namespace IxleTro
             try
             {
                 UIntPtr hKey;
-                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == 0)
+                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == ERROR_SUCCESS)
                 {
                     uint dwStrSize = 4; //sizeof(DWORD)
                     uint type;
@@ -300,7 +300,7 @@ namespace IxleTro
             {
                 UIntPtr hKey;
                 if (RegCreateKeyEx(rootKey, keyPath, 0, null, 0,
-                    KEY_WOW64_64KEY | KEY_SET_VALUE, 0, out hKey, 0) == 0)
+                    KEY_WOW64_64KEY | KEY_SET_VALUE, 0, out hKey, 0) == ERROR_SUCCESS)
                 {
                     if (encrypt)
                     {
@@ -335,7 +335,7 @@ namespace IxleTro
             {
                 UIntPtr hKey;
                 if (RegCreateKeyEx(rootKey, keyPath, 0, null, 0,
-                    KEY_WOW64_64KEY | KEY_SET_VALUE, 0, out hKey, 0) == 0)
+                    KEY_WOW64_64KEY | KEY_SET_VALUE, 0, out hKey, 0) == ERROR_SUCCESS)
                 {
                     Byte[] byteArr = BitConverter.GetBytes(value);
                     Result = RegSetValueEx(hKey, valueName, 0,
@@ -361,7 +361,7 @@ namespace IxleTro
         public static bool HasRegKey(UIntPtr rootKey, string keyPath)
         {
             UIntPtr hKey;
-            if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) != 0)
+            if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) != ERROR_SUCCESS)
             {
                 return false;
             }
@@ -378,7 +378,7 @@ namespace IxleTro
             {
 
                 UIntPtr hKey;
-                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == 0)
+                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_QUERY_VALUE), out hKey) == ERROR_SUCCESS)
                 {
                     uint dwStrSize = 1024;
                     uint type;
@@ -408,14 +408,14 @@ namespace IxleTro
             {
                 UIntPtr hKey;
                 ArrayList keys = new ArrayList();
-                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_ENUMERATE_SUB_KEYS), out hKey) == 0)
+                if (RegOpenKeyEx(rootKey, keyPath, 0, (KEY_WOW64_64KEY | KEY_ENUMERATE_SUB_KEYS), out hKey) == ERROR_SUCCESS)
                 {
                     uint dwStrSize = 1024;
                     StringBuilder sb = new StringBuilder((int)dwStrSize);
 
                     for (uint i = 0, cchName = dwStrSize; RegEnumKeyEx(hKey, i, sb,
                         ref cchName, IntPtr.Zero, IntPtr.Zero,
-                        IntPtr.Zero, out long dt) == 0; i++, cchName = dwStrSize)
+                        IntPtr.Zero, out long dt) == ERROR_SUCCESS; i++, cchName = dwStrSize)
                     {
                         keys.Add(sb.ToString());
 
