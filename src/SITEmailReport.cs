@@ -51,8 +51,7 @@ namespace VeldaFen
 
                 mailMessage.Subject = strProductName + " Report";
 
-                String strBody = strXMLFilePath;
-                mailMessage.Body = strBody;
+                mailMessage.Body = strXMLFilePath;
                 
                 Attachment attachment = new Attachment(strXMLFilePath);
                 mailMessage.Attachments.Add(attachment);

@@ -58,7 +58,7 @@ namespace VeldaFen
             // Sized to the table count, so every slot is filled by the loop below.
             entryElement[] subtargetEntry = new entryElement[FileSubTargetHash.Count];
             int subtargetCount = 0;
-            UInt64 totalCapacity = (UInt64)0;
+            UInt64 totalCapacity = 0;
 
             targetEntries[0] = new simpleEntryElement();
             targetEntries[0].name = "operation_name";
@@ -95,7 +95,7 @@ namespace VeldaFen
                 subtargetEntry[subtargetCount].entries[0].entries = new entryElement[fileList.Count];
 
                 int fileListCount = 0;
-                UInt64 subtargetCapacity = (UInt64)0;
+                UInt64 subtargetCapacity = 0;
                 int successCount = 0;
                 int failCount = 0;
                 foreach (SITFileSubTarget fs in fileList)

@@ -23,11 +23,11 @@ namespace VeldaFen
         {
             string strKeyPath = GetProductKeyPath(strProductName);
             int nRet = SITRegistryFunctions.Write64BitRegKeyString(SITRegistryFunctions.HKEY_LOCAL_MACHINE, strKeyPath, "MCServerAddress", settings.GetServerAddress());
-            if (nRet == 0)
+            if (nRet == SITRegistryFunctions.ERROR_SUCCESS)
             {
                 nRet = SITRegistryFunctions.Write64BitRegKeyString(SITRegistryFunctions.HKEY_LOCAL_MACHINE, strKeyPath, "MCUserName", settings.strUsername);
             }
-            if (nRet == 0)
+            if (nRet == SITRegistryFunctions.ERROR_SUCCESS)
             {
                 nRet = SITRegistryFunctions.Write64BitRegKeyString(SITRegistryFunctions.HKEY_LOCAL_MACHINE, strKeyPath, "MCPassword", settings.strPassword, true);
             }
@@ -88,7 +88,7 @@ namespace VeldaFen
             for (int i = 0; i < fieldKeys.Count; ++i)
             {
                 if (SITRegistryFunctions.Write64BitRegKeyString(SITRegistryFunctions.HKEY_LOCAL_MACHINE, strKeyPath + "\\" + fieldKeys[i],
-                    strFieldNameValue, product.SITCustomFields[i].strFieldName) != 0)
+                    strFieldNameValue, product.SITCustomFields[i].strFieldName) != SITRegistryFunctions.ERROR_SUCCESS)
                 {
                     return false;
                 }

@@ -152,7 +152,7 @@ namespace VeldaFen
                     continue;
                 }
 
-                strEncode += "%" + ((int)c).ToString("X2");
+                strEncode += "%" + c.ToString("X2");
             }
 
             return strEncode;
